@@ -284,7 +284,7 @@ public class Plugin : BaseUnityPlugin
 	private void OnDestroy()
 	{
 		_watcher?.Dispose();
-		_harmony?.UnpatchSelf();
+		_harmony?.UnpatchAll(Guid);
 	}
 
 	private void SetupWatcher()

@@ -143,7 +143,7 @@ internal static class Registry
     }
 
     /// <summary>The category a status effect's visuals belong to.</summary>
-    private static Fx StatusGroup(StatusEffect? se)
+    internal static Fx StatusGroup(StatusEffect? se)
     {
         if (se == null)
         {
