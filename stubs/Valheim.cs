@@ -127,7 +127,7 @@ public class Character : MonoBehaviour
 	public static List<Character> GetAllCharacters() => s_characters;
 
 	// The characters of the other side within range of a point.
-	public static List<Character> EnemiesNear(Character attacker, Vector3 point, float range) =>
+	internal static List<Character> EnemiesNear(Character attacker, Vector3 point, float range) =>
 		s_characters.Where(c => c.IsPlayer() != attacker.IsPlayer() && Vector3.Distance(c.transform.position, point) <= range).ToList();
 
 	public virtual bool IsPlayer() => false;

@@ -107,22 +107,13 @@ public class PluginTests
 	}
 
 	[Theory]
-	[InlineData(Plugin.Mode.Show, 2f)]
-	[InlineData(Plugin.Mode.Reduce, 0.4f)]
-	[InlineData(Plugin.Mode.Hide, 0f)]
-	public void Camera_shake_follows_its_mode(Plugin.Mode mode, float shake)
+	[InlineData(Plugin.Mode.Show, 2f, 1f)]
+	[InlineData(Plugin.Mode.Reduce, 0.4f, 0.2f)]
+	[InlineData(Plugin.Mode.Hide, 0f, 0f)]
+	public void Camera_shake_and_damage_flash_follow_their_modes(Plugin.Mode mode, float shake, float opacity)
 	{
-		Plugin.CameraShake.Value = mode;
+		Plugin.CameraShake.Value = Plugin.DamageFlash.Value = mode;
 		Assert.Equal(shake, Shake(), 3);
-	}
-
-	[Theory]
-	[InlineData(Plugin.Mode.Show, 1f)]
-	[InlineData(Plugin.Mode.Reduce, 0.2f)]
-	[InlineData(Plugin.Mode.Hide, 0f)]
-	public void Damage_flash_follows_its_mode(Plugin.Mode mode, float opacity)
-	{
-		Plugin.DamageFlash.Value = mode;
 		Assert.Equal(opacity, Flash(), 3);
 	}
 
