@@ -100,8 +100,7 @@ namespace BepInEx.Configuration
 			if (_entries.OfType<ConfigEntry<T>>().FirstOrDefault(entry => entry.Section == section && entry.Key == key) is { } bound)
 				return bound;
 			ConfigEntry<T> entry = new(this, section, key, defaultValue, configDescription);
-			if (_saved.TryGetValue((section, key), out string text))
-				Load(entry, text);
+			Load(entry);
 			_entries.Add(entry);
 			return entry;
 		}
@@ -110,8 +109,7 @@ namespace BepInEx.Configuration
 		{
 			Read();
 			foreach (ConfigEntryBase entry in _entries)
-				if (_saved.TryGetValue((entry.Section, entry.Key), out string text))
-					Load(entry, text);
+				Load(entry);
 			ConfigReloaded?.Invoke(this, EventArgs.Empty);
 		}
 
@@ -154,8 +152,11 @@ namespace BepInEx.Configuration
 			_saved = saved;
 		}
 
-		private static void Load(ConfigEntryBase entry, string text)
+		// The entry's saved value, where the file has one.
+		private void Load(ConfigEntryBase entry)
 		{
+			if (!_saved.TryGetValue((entry.Section, entry.Key), out string text))
+				return;
 			try
 			{
 				entry.SetSerializedValue(text);

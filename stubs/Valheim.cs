@@ -328,13 +328,13 @@ public class Attack
 	public void Update(float dt)
 	{
 		if (m_time == 0f)
-			m_startEffect.Create(m_character.transform.position, m_character.transform.rotation, m_character.transform);
+			AtAttacker(m_startEffect);
 		m_time += dt;
 	}
 
 	public void DoMeleeAttack()
 	{
-		m_triggerEffect.Create(m_character.transform.position, m_character.transform.rotation, m_character.transform);
+		AtAttacker(m_triggerEffect);
 		foreach (Character target in Character.EnemiesNear(m_character, m_character.transform.position, m_attackRange))
 		{
 			Vector3 point = target.transform.position;
@@ -360,14 +360,17 @@ public class Attack
 			Object.Instantiate(m_spawnOnTrigger, m_character.transform.position, Quaternion.identity).GetComponent<Aoe>()?.Setup(m_character);
 	}
 
-	public void OnTrailStart() =>
-		m_trailStartEffect.Create(m_character.transform.position, m_character.transform.rotation, m_character.transform);
+	public void OnTrailStart() => AtAttacker(m_trailStartEffect);
 
 	public void ProjectileAttackTriggered()
 	{
-		m_triggerEffect.Create(m_character.transform.position, m_character.transform.rotation, m_character.transform);
+		AtAttacker(m_triggerEffect);
 		FireProjectileBurst();
 	}
+
+	// Effects that play on the attacker, following it.
+	private void AtAttacker(EffectList effects) =>
+		effects.Create(m_character.transform.position, m_character.transform.rotation, m_character.transform);
 
 	public void FireProjectileBurst()
 	{
