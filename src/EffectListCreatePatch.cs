@@ -29,9 +29,9 @@ internal static class EffectListCreatePatch
 					break;
 				GameObject instance = __result[i++];
 
-				int bit = Sources.Resolve(Registry.MaskOf(data.m_prefab), Sources.Current);
-				if (bit != 0 && instance != null && !instance.TryGetComponent<ZNetView>(out _))
-					Visuals.Apply(instance, bit);
+				int groups = Sources.Resolve(Registry.MaskOf(data.m_prefab), Sources.Current);
+				if (groups != 0 && instance != null && !instance.TryGetComponent<ZNetView>(out _))
+					Visuals.Apply(instance, groups);
 			}
 		}
 		catch (Exception e)

@@ -101,7 +101,7 @@ internal static class Registry
         }
 
         string summary = string.Join(", ", Enum.GetValues(typeof(Fx)).Cast<Fx>()
-            .Where(fx => (int)fx != 0)
+            .Where(fx => fx != Fx.None)
             .Select(fx => $"{fx} {ByPrefab.Count(pair => (pair.Value & (int)fx) != 0)}"));
         Plugin.Log.LogInfo($"Sorted {ByPrefab.Count} effect prefabs: {summary}.");
     }

@@ -10,16 +10,19 @@ namespace CleanCombat;
 internal static class Sources
 {
     // Player heritage, then enemy, then boss.
-    private static readonly int[] PlayerKinds = { 32, 64, 128, 256, 512, 1024 };
-    private static readonly int[] EnemyKinds = { 2048, 4096, 8192, 16384, 32768, 65536 };
-    private static readonly int[] BossKinds = { 131072, 262144, 524288, 1048576, 2097152, 4194304 };
+    private static readonly int[] PlayerKinds = { (int)Fx.Hits, (int)Fx.GroundDust, (int)Fx.AttackEffects,
+        (int)Fx.ProjectileImpacts, (int)Fx.PlayerAreas, (int)Fx.ProjectileTrails };
+    private static readonly int[] EnemyKinds = { (int)Fx.EnemyHits, (int)Fx.EnemyGroundDust, (int)Fx.EnemyAttackEffects,
+        (int)Fx.EnemyProjectileImpacts, (int)Fx.EnemyAreas, (int)Fx.EnemyProjectileTrails };
+    private static readonly int[] BossKinds = { (int)Fx.BossHits, (int)Fx.BossGroundDust, (int)Fx.BossAttackEffects,
+        (int)Fx.BossProjectileImpacts, (int)Fx.BossAreas, (int)Fx.BossProjectileTrails };
     internal static readonly int EnemyFamily = EnemyKinds.Aggregate(0, (mask, fx) => mask | fx);
     internal static readonly int BossFamily = BossKinds.Aggregate(0, (mask, fx) => mask | fx);
 
     internal static Source Current;
 
     /// <summary>Projectile trails from any side.</summary>
-    internal static readonly int Trails = 4260864;
+    internal static readonly int Trails = (int)(Fx.ProjectileTrails | Fx.EnemyProjectileTrails | Fx.BossProjectileTrails);
 
     private static readonly int Split = PlayerKinds.Aggregate(0, (mask, fx) => mask | fx)
         | EnemyFamily | BossFamily;
